@@ -63,7 +63,6 @@ internal static class Program
         }
         finally
         {
-            timer.Stop();
             sink?.Dispose();
             frame?.Dispose();
         }
