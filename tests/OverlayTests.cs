@@ -44,6 +44,19 @@ public class OverlayTests
     }
 
     [Fact]
+    public void TextMaskCacheStaysBoundedWhenTheTextChangesEveryFrame()
+    {
+        using var frame = new OverlayFrame(200, 40);
+        using var text = new TextRasterizer();
+
+        for (int counter = 0; counter < 600; counter++) text.Draw(frame, counter.ToString(), 4, 6, 16, 0xFFFFFFFF);
+
+        var masks = (System.Collections.ICollection)typeof(TextRasterizer)
+            .GetField("_masks", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(text)!;
+        Assert.InRange(masks.Count, 1, 256);
+    }
+
+    [Fact]
     public void ToastStoreKeepsSixLiveToastsAndIgnoresEmptyText()
     {
         var toasts = new ToastStore();

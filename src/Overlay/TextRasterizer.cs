@@ -20,6 +20,11 @@ public sealed class TextRasterizer : IDisposable
     /// </summary>
     private const string MontserratResource = "Montserrat.ttf";
     private const string MonoResource = "JetBrainsMono.ttf";
+    /// <summary>
+    /// Masks kept at most. Text that changes every frame, such as a counter, empties the cache
+    /// whenever it fills.
+    /// </summary>
+    private const int MaxMasks = 256;
 
     private readonly PrivateFontCollection _fonts = new();
     private readonly List<IntPtr> _buffers = new();
@@ -126,18 +131,21 @@ public sealed class TextRasterizer : IDisposable
 
     public void Dispose()
     {
-        if (_disposed) return;
-        _disposed = true;
-        // Clearing under the lock keeps a concurrent GetMask from enumerating the dictionary while
-        // it is emptied.
-        lock (_gate) _masks.Clear();
-        if (_sansOwned) _sans.Dispose();
-        if (_monoOwned) _mono.Dispose();
-        // The collection is disposed before its backing memory is freed, because GDI+ reads the
-        // font data from these buffers until then.
-        _fonts.Dispose();
-        foreach (var buffer in _buffers) Marshal.FreeHGlobal(buffer);
-        _buffers.Clear();
+        // Disposing under the lock keeps a concurrent GetMask from rasterizing with fonts that
+        // are being freed.
+        lock (_gate)
+        {
+            if (_disposed) return;
+            _disposed = true;
+            _masks.Clear();
+            if (_sansOwned) _sans.Dispose();
+            if (_monoOwned) _mono.Dispose();
+            // The collection is disposed before its backing memory is freed, because GDI+ reads the
+            // font data from these buffers until then.
+            _fonts.Dispose();
+            foreach (var buffer in _buffers) Marshal.FreeHGlobal(buffer);
+            _buffers.Clear();
+        }
     }
 
     private TextMask? GetMask(string text, int pixelSize, bool mono)
@@ -148,6 +156,8 @@ public sealed class TextRasterizer : IDisposable
             // The cache key is text, size and family flag together. The same string at a different
             // size is rasterized and stored separately.
             if (_masks.TryGetValue(key, out var cached)) return cached;
+            if (_disposed) return null;
+            if (_masks.Count >= MaxMasks) _masks.Clear();
             var mask = Rasterize(text, pixelSize, mono);
             _masks[key] = mask;
             return mask;
