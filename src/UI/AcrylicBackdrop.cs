@@ -29,7 +29,8 @@ internal static class AcrylicBackdrop
 
     /// <summary>
     /// A zero handle returns before any DWM or user32 call. Build 22621 gates the DWM backdrop
-    /// type; build 17134 gates the accent policy.
+    /// type; build 17134 gates the accent policy, which later builds get only when DWM rejects
+    /// the backdrop type.
     /// </summary>
     public static void Apply(nint hwnd, Color tint, bool darkTheme = true)
     {
@@ -42,8 +43,7 @@ internal static class AcrylicBackdrop
         {
             ApplyWindows11(hwnd, tint, darkTheme);
         }
-
-        if (OperatingSystem.IsWindowsVersionAtLeast(10, 0, 17134))
+        else if (OperatingSystem.IsWindowsVersionAtLeast(10, 0, 17134))
         {
             ApplyLegacyAcrylic(hwnd, tint);
         }
