@@ -413,12 +413,12 @@ internal sealed class D2DCanvas : IOverlayCanvas
             // The rasterizer is created on the first icon request and reused afterwards.
             _rasterizer ??= IconRasterizer.FromAssembly("icons.svg");
             using Bitmap bitmap = _rasterizer.RenderBitmap(name, size, Color.FromArgb((int)argb));
-            // 32bppArgb is laid out B,G,R,A in memory, matching B8G8R8A8. The stride is passed
-            // through so row padding is honoured.
+            // Locking as 32bppPArgb hands over premultiplied B,G,R,A bytes, matching premultiplied
+            // B8G8R8A8. The stride is passed through so row padding is honoured.
             BitmapData data = bitmap.LockBits(
                 new Rectangle(0, 0, size, size),
                 ImageLockMode.ReadOnly,
-                System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
             try
             {
                 ID2D1Bitmap d2dBitmap = _dc.CreateBitmap(
