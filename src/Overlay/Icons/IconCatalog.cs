@@ -65,6 +65,8 @@ internal sealed class IconCatalog : IDisposable
                 continue;
 
             var (width, height) = ParseViewBox(symbol.Attribute("viewBox")?.Value);
+            if (_glyphs.TryGetValue(name, out var replaced))
+                replaced.Dispose();
             _glyphs[name] = new IconGlyph(width, height, shapes);
         }
 

@@ -24,6 +24,7 @@ internal sealed class SvgPathReader
     private const string Commands = "MmLlHhVvCcSsQqTtAaZz";
 
     private readonly string _data;
+    private GraphicsPath? _path;
     private char _command;
     private int _index;
 
@@ -40,24 +41,27 @@ internal sealed class SvgPathReader
             return null;
 
         // A single malformed number or command discards the whole path, not just its remainder, so
-        // the shape is omitted from its icon.
+        // the shape is omitted from its icon and the partial path is disposed.
+        var reader = new SvgPathReader(data);
         try
         {
-            return new SvgPathReader(data).Parse();
+            return reader.Parse();
         }
         catch (FormatException)
         {
+            reader._path?.Dispose();
             return null;
         }
         catch (OverflowException)
         {
+            reader._path?.Dispose();
             return null;
         }
     }
 
     private GraphicsPath Parse()
     {
-        var path = new GraphicsPath(FillMode.Winding);
+        var path = _path = new GraphicsPath(FillMode.Winding);
         // Starting at the origin makes a leading relative m effectively absolute.
         var current = PointF.Empty;
         var figureStart = PointF.Empty;
