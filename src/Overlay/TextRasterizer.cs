@@ -5,7 +5,6 @@ using System.Drawing.Imaging;
 using System.Drawing.Text;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using Imaging = System.Drawing.Imaging;
 
 namespace BaseTemplate.Overlay;
 
@@ -67,7 +66,7 @@ public sealed class TextRasterizer : IDisposable
         int fade = (int)Math.Clamp(opacity * 255f, 0f, 255f);
         if (fade == 0) return;
 
-        int r = (int)(argb & 0xFF), g = (int)(argb >> 8 & 0xFF), b = (int)(argb >> 16 & 0xFF);
+        int b = (int)(argb & 0xFF), g = (int)(argb >> 8 & 0xFF), r = (int)(argb >> 16 & 0xFF);
         // Centering uses the mask width, which includes the three pad pixels added in Rasterize.
         int originX = centered ? x - mask.Width / 2 : x;
 
@@ -78,12 +77,12 @@ public sealed class TextRasterizer : IDisposable
             int oa = (int)(outlineArgb >> 24);
             if (oa != 0)
             {
-                int orr = (int)(outlineArgb & 0xFF), og = (int)(outlineArgb >> 8 & 0xFF), ob = (int)(outlineArgb >> 16 & 0xFF);
+                int ob = (int)(outlineArgb & 0xFF), og = (int)(outlineArgb >> 8 & 0xFF), orr = (int)(outlineArgb >> 16 & 0xFF);
                 foreach (var (dx, dy) in OutlineOffsets)
-                    Blit(frame, mask, originX, y, dx, dy, ob, og, orr, oa, fade);
+                    Blit(frame, mask, originX, y, dx, dy, orr, og, ob, oa, fade);
             }
         }
-        Blit(frame, mask, originX, y, 0, 0, b, g, r, alpha, fade);
+        Blit(frame, mask, originX, y, 0, 0, r, g, b, alpha, fade);
     }
 
     private static readonly (int, int)[] OutlineOffsets =
@@ -198,17 +197,17 @@ public sealed class TextRasterizer : IDisposable
         // is applied later, in Blit.
         var coverage = new byte[width * height];
         var data = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly,
-            Imaging.PixelFormat.Format32bppPArgb);
+            PixelFormat.Format32bppPArgb);
         try
         {
             // Rows are copied a full stride at a time because Stride can exceed width × 4. Only
             // the first width pixels are read.
             var row = new byte[data.Stride];
-            for (int row_i = 0; row_i < height; row_i++)
+            for (int rowIndex = 0; rowIndex < height; rowIndex++)
             {
-                Marshal.Copy(IntPtr.Add(data.Scan0, row_i * data.Stride), row, 0, row.Length);
+                Marshal.Copy(IntPtr.Add(data.Scan0, rowIndex * data.Stride), row, 0, row.Length);
                 for (int col = 0; col < width; col++)
-                    coverage[row_i * width + col] = row[col * 4 + 3];
+                    coverage[rowIndex * width + col] = row[col * 4 + 3];
             }
         }
         finally
