@@ -31,7 +31,7 @@ public static partial class RouletteStats
     /// </summary>
     public static RouletteStatsResult Compute(IReadOnlyList<int> history, int numbers, int lookback,
         double bankroll, int payout, string stakeMode, int kellyPercent, int flatStake,
-        int minSamples = 40, int chipMin = 1000, int chipMax = 100000, int chipStep = 1000)
+        int minSamples = MinSamples, int chipMin = 1000, int chipMax = 100000, int chipStep = 1000)
     {
         // ResolveNumbers turns zero or negative into 37 and clamps the rest to 2..100, e.g. 1 → 2
         // and 150 → 100. Only exactly 37 switches on European colours and outside bets.
@@ -665,9 +665,8 @@ public static partial class RouletteStats
                     stake = ComputeChipStake(true, betPayout, pHat, bankroll, mode, kelly, flatStake, chipMin, chipMax, chipStep);
                     break;
                 case "probe":
-                    // chipMax ≥ chipMin is guaranteed above, so a probe always stakes exactly
-                    // chipMin.
-                    stake = Math.Clamp(chipMin, chipMin, chipMax);
+                    // A probe always stakes exactly chipMin.
+                    stake = chipMin;
                     break;
                 default:
                     stake = 0;
