@@ -212,17 +212,17 @@ internal sealed class IconCatalog : IDisposable
 
         // Clamped to half the shorter side so opposite corners never overlap: width 10, height 4,
         // rx 5 gives radius 2 and fully rounded ends.
-        var radius2 = Math.Min(radius, Math.Min(width, height) / 2f);
-        var diameter = radius2 * 2f;
+        var cornerRadius = Math.Min(radius, Math.Min(width, height) / 2f);
+        var diameter = cornerRadius * 2f;
         // Edges and corners run clockwise from the top edge, with y growing downward. The arcs at
         // 270°, 0°, 90° and 180° join each edge end to end.
-        path.AddLine(x + radius2, y, x + width - radius2, y);
+        path.AddLine(x + cornerRadius, y, x + width - cornerRadius, y);
         path.AddArc(x + width - diameter, y, diameter, diameter, 270f, 90f);
-        path.AddLine(x + width, y + radius2, x + width, y + height - radius2);
+        path.AddLine(x + width, y + cornerRadius, x + width, y + height - cornerRadius);
         path.AddArc(x + width - diameter, y + height - diameter, diameter, diameter, 0f, 90f);
-        path.AddLine(x + width - radius2, y + height, x + radius2, y + height);
+        path.AddLine(x + width - cornerRadius, y + height, x + cornerRadius, y + height);
         path.AddArc(x, y + height - diameter, diameter, diameter, 90f, 90f);
-        path.AddLine(x, y + height - radius2, x, y + radius2);
+        path.AddLine(x, y + height - cornerRadius, x, y + cornerRadius);
         path.AddArc(x, y, diameter, diameter, 180f, 90f);
         path.CloseFigure();
         return path;

@@ -13,7 +13,7 @@ namespace BaseTemplate.Overlay.Icons;
 /// Unsupported SVG presentation attributes (CSS, gradients, masks, filters, text, images, visibility and
 /// transforms) are ignored by the catalog. Masks are cached lazily per icon and size.
 /// </remarks>
-public sealed partial class IconRasterizer : IDisposable
+public sealed class IconRasterizer : IDisposable
 {
     private const string DefaultResourceName = "icons.svg";
 
