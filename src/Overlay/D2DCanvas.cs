@@ -40,7 +40,7 @@ internal sealed class D2DCanvas : IOverlayCanvas
     };
 
     private readonly ID2D1DeviceContext _dc;
-    private readonly IDWriteFactory _write;
+    private readonly IDWriteFactory _writeFactory;
     private readonly int _width;
     private readonly int _height;
     /// <summary>
@@ -75,14 +75,14 @@ internal sealed class D2DCanvas : IOverlayCanvas
         _height = height;
         try
         {
-            // If this fails, _write is null. Font loading and Text return early, and shapes still
-            // draw.
-            _write = DWrite.DWriteCreateFactory<IDWriteFactory>(FactoryType.Shared);
+            // If this fails, _writeFactory is null. Font loading and Text return early, and shapes
+            // still draw.
+            _writeFactory = DWrite.DWriteCreateFactory<IDWriteFactory>(FactoryType.Shared);
         }
         catch (Exception ex)
         {
             // Factory недоступен — текст не рисуется.
-            _write = null!;
+            _writeFactory = null!;
             Log.Warn($"overlay: d2d text: DWrite factory failed ({ex.GetType().Name}: {ex.Message})");
         }
 
@@ -92,7 +92,7 @@ internal sealed class D2DCanvas : IOverlayCanvas
     /// <summary>Встроенный JetBrains Mono; при ошибке — Segoe UI.</summary>
     private void TryLoadFont()
     {
-        if (_write == null)
+        if (_writeFactory == null)
         {
             return;
         }
@@ -101,7 +101,7 @@ internal sealed class D2DCanvas : IOverlayCanvas
         {
             // Any failure here, including a missing IDWriteFactory5 or a missing embedded
             // resource, lands in the catch and leaves Segoe UI.
-            _factory5 = _write.QueryInterface<IDWriteFactory5>();
+            _factory5 = _writeFactory.QueryInterface<IDWriteFactory5>();
             string path = ExtractFont("JetBrainsMono.ttf") ?? throw new InvalidOperationException("embedded font not found");
             // The file, builder and set are released in reverse order; only the collection is kept
             // for CreateTextFormat.
@@ -288,7 +288,7 @@ internal sealed class D2DCanvas : IOverlayCanvas
     public void Text(string text, float x, float y, float size, uint argb,
         TextAlign align = TextAlign.Left, bool outline = false, uint outlineArgb = 0xFF000000)
     {
-        if (_write == null || string.IsNullOrEmpty(text))
+        if (_writeFactory == null || string.IsNullOrEmpty(text))
         {
             return;
         }
@@ -306,7 +306,7 @@ internal sealed class D2DCanvas : IOverlayCanvas
         {
             try
             {
-                format = _write.CreateTextFormat(_fontFamily, _fontCollection, FontWeight.Normal, FontStyle.Normal, FontStretch.Normal, px, "en-us");
+                format = _writeFactory.CreateTextFormat(_fontFamily, _fontCollection, FontWeight.Normal, FontStyle.Normal, FontStretch.Normal, px, "en-us");
                 format.TextAlignment = align switch
                 {
                     TextAlign.Center => TextAlignment.Center,
@@ -343,13 +343,13 @@ internal sealed class D2DCanvas : IOverlayCanvas
         // canvas 1920 and x=100 give 1812. Centred and right-aligned text gets a fixed 240. The
         // height of 2.4× px fits one unwrapped line.
         float width = align == TextAlign.Left ? Math.Max(240f, _width - Math.Max(0f, x) - 8f) : 240f;
-        float px_ = align switch
+        float left = align switch
         {
             TextAlign.Center => x - (width / 2f),
             TextAlign.Right => x - width,
             _ => x,
         };
-        RawRectF rect = new(px_, y, px_ + width, y + (px * 2.4f));
+        RawRectF rect = new(left, y, left + width, y + (px * 2.4f));
 
         // A fully transparent outline colour skips the eight offset passes. The main text is drawn
         // last so it sits on top.
@@ -381,7 +381,7 @@ internal sealed class D2DCanvas : IOverlayCanvas
         _fontCollection = null;
         _factory5?.Dispose();
         _factory5 = null;
-        _write?.Dispose();
+        _writeFactory?.Dispose();
 
         foreach (ID2D1SolidColorBrush brush in _brushes.Values)
         {
