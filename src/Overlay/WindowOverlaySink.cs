@@ -1,4 +1,3 @@
-using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -103,11 +102,9 @@ public sealed class WindowOverlaySink : IOverlaySink
         {
             // The destination is read from the window each frame, so moving the window moves the
             // overlay.
-            var position = new Point(window.Left, window.Top);
-            var size = new Size(frame.Width, frame.Height);
-            var destination = new NativePoint { X = position.X, Y = position.Y };
+            var destination = new NativePoint { X = window.Left, Y = window.Top };
             var source = new NativePoint { X = 0, Y = 0 };
-            var nativeSize = new NativeSize { cx = size.Width, cy = size.Height };
+            var nativeSize = new NativeSize { cx = frame.Width, cy = frame.Height };
             // A constant alpha of 255 leaves per-pixel alpha as the only transparency source.
             var blend = new BlendFunction
             {
